@@ -1,0 +1,10 @@
+namespace TombsAndTravellers.Rules.Net
+{
+    public abstract record Message;
+
+    /// <summary>
+    /// Carries no data, so every Leave equals every other Leave.
+    /// </summary>
+    public sealed record Leave : Message;
+    public sealed record Spectate(int CreatureId) : Message;
+}
