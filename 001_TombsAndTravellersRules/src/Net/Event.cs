@@ -2,8 +2,6 @@ using System.Numerics;
 
 namespace TombsAndTravellers.Rules.Net
 {
-    public abstract record Event(int CreatureId, byte DefIndex);
-
     public sealed record Damaged(int CreatureId, byte DefIndex, Vector3 At, int Amount)
         : Event(CreatureId, DefIndex);
     public sealed record Healed(int CreatureId, byte DefIndex, Vector3 At, int Amount)

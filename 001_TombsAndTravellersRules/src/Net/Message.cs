@@ -1,7 +1,5 @@
 namespace TombsAndTravellers.Rules.Net
 {
-    public abstract record Message;
-
     /// <summary>
     /// Carries no data, so every Leave equals every other Leave.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace TombsAndTravellers.Rules.Run;
 
 /// <summary>How a hero left the run. Closed family.</summary>
-public abstract closed record HeroOutcome
+public closed record HeroOutcome
 {
     /// <summary>
     /// No case carries data, so Parse's fresh instance equals any existing one by value:

@@ -1,7 +1,7 @@
 namespace TombsAndTravellers.Rules.Run;
 
 /// <summary>Where the expedition stands. Closed family: a switch over these is exhaustive.</summary>
-public abstract closed record RunState
+public closed record RunState
 {
     /// <summary>
     /// Running is the only state outside Ended, so anything else is a finished run.
@@ -9,7 +9,7 @@ public abstract closed record RunState
     public sealed record Running : RunState;
 
     /// <summary>The expedition resolved.</summary>
-    public abstract closed record Ended : RunState
+    public closed record Ended : RunState
     {
         public sealed record Won : Ended;
         public sealed record Lost : Ended;

@@ -2,7 +2,6 @@ namespace TombsAndTravellers.Rules.Run;
 
 using System.Collections.Generic;
 
-using TombsAndTravellers.Rules.Entities;
 
 /// <summary>How a run ends, from the heroes at hand.</summary>
 public static class RunRules

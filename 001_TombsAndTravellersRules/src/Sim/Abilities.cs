@@ -3,17 +3,11 @@ using System.Numerics;
 namespace TombsAndTravellers.Rules.Sim;
 
 public abstract record AbilityDef(string Id, float Cooldown, float Range, int Damage);
-public record Blow(string Id, float Cooldown, float Range, int Damage, float Arc, float Force)
-    : AbilityDef(Id, Cooldown, Range, Damage);
-public record Bow(string Id, float Cooldown, float Range, int Damage, int Arrows)
-    : AbilityDef(Id, Cooldown, Range, Damage);
-public record HolyBurst(string Id, float Cooldown, float Range, int Damage)
-    : AbilityDef(Id, Cooldown, Range, Damage);
 
 public static class Abilities
 {
-    public static readonly Blow Strike = new("Strike", 0.8f, 2f, 20, Arc: 90f, Force: 300f);
-    public static readonly Blow Rapier = new("Rapier", 0.6f, 2f, 12, Arc: 40f, Force: 0f);
+    public static readonly Blow Strike = new("Strike", 0.8f, 2f, 20, ArcDeg: 90f, Push: 300f);
+    public static readonly Blow Rapier = new("Rapier", 0.6f, 2f, 12, ArcDeg: 40f, Push: 0f);
     public static readonly Bow Shoot = new("Shoot", 0.7f, 24f, 15, Arrows: 1);
     public static readonly Bow Volley = new("Volley", 4f, 24f, 9, Arrows: 3);
     public static readonly HolyBurst HolyLight = new("HolyLight", 10f, 4f, 25);

@@ -1,8 +1,8 @@
 namespace TombsAndTravellers.Rules.Sim;
 
 /// <summary>
-/// Every def here sets JumpSpeed to half its Speed, e.g. paladin 5 → 2.5 and skeleton 3.5 → 1.75.
-/// Keep that ratio when adding one. Tags use the Shield and Undead constants rather than literal
+/// Every def here sets QuietSpeed to half its WalkSpeed, e.g. paladin 5 → 2.5 and skeleton 3.5 → 1.75.
+/// Keep that ratio when adding one. Traits use the Shield and Undead constants rather than literal
 /// strings, so tag checks compare against one spelling. A def left out of All is missing from
 /// anything that walks All.
 /// </summary>
@@ -22,11 +22,11 @@ public static class Defs
     /// </summary>
     public static readonly CreatureDef Paladin = new(
         "paladin",
-        MaxHealth: 120, Speed: 5f, JumpSpeed: 2.5f,
-        AttackRange: 12f, AttackCooldown: 360f, AttackDamage: 6f, AttackInterval: 1.0f,
-        GuardRange: 4f, LightReach: 90f,
-        Tags: new[] { Shield },
-        Side: Team.Ally,
+        Hp: 120, WalkSpeed: 5f, QuietSpeed: 2.5f,
+        SightRange: 12f, ViewConeDeg: 360f, DarkvisionRange: 6f, HearingFactor: 1.0f,
+        JumpReach: 4f, Mass: 90f,
+        Traits: new[] { Shield },
+        Team: Team.Heroes,
         Primary: "Strike", Secondary: "HolyLight");
 
     /// <summary>
@@ -34,11 +34,11 @@ public static class Defs
     /// </summary>
     public static readonly CreatureDef Ranger = new(
         "ranger",
-        MaxHealth: 90, Speed: 5.5f, JumpSpeed: 2.75f,
-        AttackRange: 24f, AttackCooldown: 360f, AttackDamage: 8f, AttackInterval: 1.2f,
-        GuardRange: 5f, LightReach: 70f,
-        Tags: System.Array.Empty<string>(),
-        Side: Team.Ally,
+        Hp: 90, WalkSpeed: 5.5f, QuietSpeed: 2.75f,
+        SightRange: 24f, ViewConeDeg: 360f, DarkvisionRange: 8f, HearingFactor: 1.2f,
+        JumpReach: 5f, Mass: 70f,
+        Traits: System.Array.Empty<string>(),
+        Team: Team.Heroes,
         Primary: "Shoot", Secondary: "Volley", "Rapier");
 
     /// <summary>
@@ -46,11 +46,11 @@ public static class Defs
     /// </summary>
     public static readonly CreatureDef GoblinArcher = new(
         "goblin_archer",
-        MaxHealth: 40, Speed: 4.5f, JumpSpeed: 2.25f,
-        AttackRange: 12f, AttackCooldown: 120f, AttackDamage: 3f, AttackInterval: 1.0f,
-        GuardRange: 3f, LightReach: 40f,
-        Tags: System.Array.Empty<string>(),
-        Side: Team.Enemy,
+        Hp: 40, WalkSpeed: 4.5f, QuietSpeed: 2.25f,
+        SightRange: 12f, ViewConeDeg: 120f, DarkvisionRange: 3f, HearingFactor: 1.0f,
+        JumpReach: 3f, Mass: 40f,
+        Traits: System.Array.Empty<string>(),
+        Team: Team.Monsters,
         Primary: "Shoot", Secondary: "", "", 6f, 10f);
 
     /// <summary>
@@ -58,11 +58,11 @@ public static class Defs
     /// </summary>
     public static readonly CreatureDef SkeletonWarrior = new(
         "skeleton_warrior",
-        MaxHealth: 60, Speed: 3.5f, JumpSpeed: 1.75f,
-        AttackRange: 12f, AttackCooldown: 120f, AttackDamage: 12f, AttackInterval: 0.5f,
-        GuardRange: 3f, LightReach: 60f,
-        Tags: new[] { Undead },
-        Side: Team.Enemy,
+        Hp: 60, WalkSpeed: 3.5f, QuietSpeed: 1.75f,
+        SightRange: 12f, ViewConeDeg: 120f, DarkvisionRange: 12f, HearingFactor: 0.5f,
+        JumpReach: 3f, Mass: 60f,
+        Traits: new[] { Undead },
+        Team: Team.Monsters,
         Primary: "Strike", Secondary: "", "", 0f, 1.5f);
 
     /// <summary>Every creature definition, in roster order.</summary>

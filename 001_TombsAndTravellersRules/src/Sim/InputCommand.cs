@@ -6,7 +6,7 @@ namespace TombsAndTravellers.Rules.Sim;
 /// What one creature wants to do during one tick, given as intent not as motion. The simulation
 /// decides whether it is possible.
 /// </summary>
-public readonly record struct InputCommand(
+public record struct InputCommand(
     uint Tick,
     Vector2 Move,
     Vector3 Aim,
@@ -14,12 +14,12 @@ public readonly record struct InputCommand(
     /// <summary>
     /// Where a jump should land, if it should: the input says where and not how fast.
     /// </summary>
-    System.Numerics.Vector3? JumpTarget,
+    System.Numerics.Vector3? JumpTarget = null,
     /// <summary>A delay in seconds.</summary>
     float ViewDelay = 0f)
 {
     /// <summary>Standing still, nothing pressed.</summary>
-    public static InputCommand Idle(uint tick) => new(
+    public static InputCommand Idle(uint tick = 0) => new(
         tick, System.Numerics.Vector2.Zero, new(float.NaN), default, null);
 
     /// <summary>

@@ -92,7 +92,7 @@ public partial class BotClient : Node
         if (_walkerBody != hero) { _walkerBody = hero; _walker = new(hero, _links); }
         var here = new System.Numerics.Vector3(hero.Position.X, hero.Position.Y, hero.Position.Z);
         var enemy = NearestEnemy(hero);
-        var buttons = enemy != null ? Buttons.Attack | Buttons.HoldBack : Buttons.None;
+        var buttons = enemy != null ? Buttons.Primary | Buttons.Quiet : Buttons.None;
         // An enemy within reach is where the swing is aimed, and the hero stands still for it.
         if (enemy is { } near && Client.EnemyNearHero(hero))
             return new(0, System.Numerics.Vector2.Zero, near, buttons);
@@ -136,7 +136,7 @@ public partial class BotClient : Node
     Buttons PerfButtons()
     {
         if (Recorder == null) return Buttons.None;
-        var b = Buttons.Attack | Buttons.HoldBack;
+        var b = Buttons.Primary | Buttons.Quiet;
         // A paladin casts at most once a second, and only while its own state in the snapshot allows it.
         var second = (int)_elapsed;
         var canCast = false;
@@ -145,7 +145,7 @@ public partial class BotClient : Node
         var paladin = Client.Hero?.Def == Defs.Paladin && canCast;
         // Casts on the first eligible frame of each whole second, so at 3.2 and 3.9 seconds it
         // casts only once.
-        if (paladin && second != _torchSecond) { _torchSecond = second; b |= Buttons.Cast; }
+        if (paladin && second != _torchSecond) { _torchSecond = second; b |= Buttons.Torch; }
         return b;
     }
     double _elapsed;

@@ -162,7 +162,7 @@ public partial class MeleeAim : Node3D
             _rings[i].Visible = true;
             // Each hit id is looked up again in the same enemies sequence. If ids repeat, the
             // centre of the first match is used.
-            System.Numerics.Vector3 in_reach = enemies.First(e => e.Id == hit[i]).Centre;
+            System.Numerics.Vector3 in_reach = enemies.First(e => e.Id == hit[i]).Position;
             // Uses the same downward offset as the hero's feet, so the rings sit at the wedge's
             // height relative to each centre.
             _rings[i].GlobalPosition = new Vector3(in_reach.X, in_reach.Y - 0.86f, in_reach.Z);

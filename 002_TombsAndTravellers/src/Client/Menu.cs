@@ -119,7 +119,7 @@ public partial class Menu : Node
                 var found = play.Lan.Games.FirstOrDefault(g =>
                     g.Game.Version == 3
                     && !g.Game.Started && g.Game.Port == port);
-                if (found.Host is not null) { play.Join!(found.Host, found.Game.Port); return; }
+                if (found.Address is not null) { play.Join!(found.Address, found.Game.Port); return; }
                 await ToSignal(GetTree().CreateTimer(0.5), SceneTreeTimer.SignalName.Timeout);
             }
             GD.PushError($"BOT found no game on port {port} on the LAN");

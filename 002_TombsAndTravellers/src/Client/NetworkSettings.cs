@@ -37,6 +37,9 @@ public sealed class NetworkSettings
     /// <summary>The address to join now - null when there is no usable server</summary>
     public (string Host, int Port)? Address => _forced ?? Parse(_text);
 
+    /// <summary>Whether --noray set the address for this run</summary>
+    public bool Forced => _forced != null;
+
     /// <returns>An error to show, or null when the settings are saved</returns>
     public string Save(string text)
     {

@@ -79,7 +79,7 @@ public partial class RemoteCreatures : Node3D
 			_seen.Add(c.Id);
 
 			var def = Defs.All[c.DefIndex];
-			bool falling = (c.Flags & Flags.Prone) != 0;
+			bool falling = ((CreatureFlags)c.Flags & CreatureFlags.Dead) != 0;
 			if (!_visuals.TryGetValue(c.Id, out Doll? v))
 			{
 				// a creature that drew back from the light and came again is
@@ -130,12 +130,12 @@ public partial class RemoteCreatures : Node3D
 
 			v.Position = new Vector3(c.Position.X, c.Position.Y, c.Position.Z);
 			v.Rotation = new Vector3(0, c.Yaw, 0);
-			bool attacking = (c.Flags & Flags.Attacking) != 0;
+			bool attacking = ((CreatureFlags)c.Flags & CreatureFlags.Leaping) != 0;
 			// rising or falling shows in the pose first, so a leap still
 			// stands them upright however fast they rise
 			v.Animate(new Vector3(c.Velocity.X, c.Velocity.Y, c.Velocity.Z),
 				c.Yaw, attacking || Math.Abs(c.Velocity.Y) > AirborneSpeedY,
-				attacking, (c.Flags & Flags.Guarding) != 0, def.QuietSpeed);
+				attacking, ((CreatureFlags)c.Flags & CreatureFlags.Kneeling) != 0, def.QuietSpeed);
 
 			// seen in the dark but not behind the light, and still near enough
 			// for its own senses to have answered: a plain figure takes vivid
@@ -143,11 +143,11 @@ public partial class RemoteCreatures : Node3D
 			// about it and the distance hides how detailed it is
 			bool seen = Perception.InDark(c.Lit) && (c.Position - eyes).Length() <= range;
 			v.MaterialOverride = seen ? UnlitMaterial
-				: def.Team == Team.Monster ? _monsterMaterial
+				: def.Team == Team.Monsters ? _monsterMaterial
 				: _otherMaterial;
 
-			Feedback.Tag(v, def, c.Hp, (c.Flags & Flags.Defending) != 0, NameOf(c.Id));
-			Feedback.ShowTorch(v, (c.Flags & Flags.Torch) != 0);
+			Feedback.Tag(v, def, c.Hp, ((CreatureFlags)c.Flags & CreatureFlags.Investigating) != 0, NameOf(c.Id));
+			Feedback.ShowTorch(v, ((CreatureFlags)c.Flags & CreatureFlags.TorchLit) != 0);
 		}
 
 		_gone.Clear();
@@ -274,7 +274,7 @@ public partial class RemoteCreatures : Node3D
 		PackedScene scene = def.Id == "goblin_archer" ? _goblin : _placeholder;
 		var doll = scene.Instantiate<Doll>();
 		doll.PhysicsInterpolationMode = PhysicsInterpolationModeEnum.On;
-		doll.MaterialOverride = def.Team == Team.Monster ? _monsterMaterial : _otherMaterial;
+		doll.MaterialOverride = def.Team == Team.Monsters ? _monsterMaterial : _otherMaterial;
 		AddChild(doll);
 		return doll;
 	}

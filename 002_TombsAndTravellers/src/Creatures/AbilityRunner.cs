@@ -7,6 +7,7 @@ using TombsAndTravellers.Rules;
 using TombsAndTravellers.Rules.Net;
 using TombsAndTravellers.Rules.Senses;
 using TombsAndTravellers.Rules.Sim;
+using Noise = TombsAndTravellers.Rules.Senses.Noise;
 
 namespace TombsAndTravellers.Creatures
 {
@@ -175,8 +176,8 @@ namespace TombsAndTravellers.Creatures
 			}
 			bool torch = user.Controller.TorchLit;
 			// Only a blow this creature could use right now, given its torch, is accepted.
-			if (given.Id != Abilities.Primary(user.Def, forHuman: true, torch)
-				&& given.Id != Abilities.Primary(user.Def, forHuman: false, torch)
+			if (given.Id != Abilities.Primary(user.Def, enemyNear: true, torch)
+				&& given.Id != Abilities.Primary(user.Def, enemyNear: false, torch)
 				&& given.Id != Abilities.Secondary(user.Def, torch))
 			{
 				return false;

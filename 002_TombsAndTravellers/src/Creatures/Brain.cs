@@ -9,6 +9,7 @@ using TombsAndTravellers.Rules.Senses;
 using TombsAndTravellers.Rules.Sim;
 using Vector2 = System.Numerics.Vector2;
 using Vector3 = System.Numerics.Vector3;
+using Noise = TombsAndTravellers.Rules.Senses.Noise;
 
 namespace TombsAndTravellers.Creatures;
 
@@ -93,7 +94,7 @@ public sealed class Brain
         // Separation from same-side bodies, only while KeepsApart allows it.
         var move = KeepsApart() ? Apart(hash, self, walk.Move) : walk.Move;
         // A facing from the walker overrides the decided aim.
-        return new InputCommand(tick, move, walk.FaceTowards ?? Aim(faceTo, walk.Move, self), fire ? Buttons.Fire : Buttons.None, walk.JumpTarget);
+        return new InputCommand(tick, move, walk.FaceTowards ?? Aim(faceTo, walk.Move, self), fire ? Buttons.Primary : Buttons.None, walk.JumpTarget);
     }
 
     /// <summary>No separation while Idle, on a link, or mid-leap.</summary>

@@ -134,7 +134,7 @@ public sealed class Controller
         _body.Rotation = new Vector3(0f, m.Yaw, 0f);
         Knock = knock;
         Leaping = (m.Flags & MoveFlags.Leaping) != 0;
-        TorchLit = (m.Flags & MoveFlags.Torch) != 0;
+        TorchLit = (m.Flags & MoveFlags.TorchLit) != 0;
         Footstep = null;
         Landed = false;
         var grounded = (m.Flags & MoveFlags.Grounded) != 0;

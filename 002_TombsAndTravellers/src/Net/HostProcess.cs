@@ -64,8 +64,8 @@ public sealed partial class HostProcess: Node
         // child and returned with Ready.
         var key = System.Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
         var args = HostArgs.For(
-            OS.HasFeature("editor"), res: ProjectSettings.GlobalizePath("res://"),
-            parentPid: pid, parentStart: start, dungeonKey: key, startAt: startAt,
+            OS.HasFeature("editor"), projectPath: ProjectSettings.GlobalizePath("res://"),
+            pid: pid, start: start, hostKey: key, startAt: startAt,
             port: Port, lockDir: LockDir,
             logFile: LogFile ?? ProjectSettings.GlobalizePath("user://logs/server.log"),
             noray: Noray);

@@ -55,7 +55,7 @@ public sealed class Interest
             var c = all[i];
             var p = c.Position.ToNum();
             // Allies are always sent.
-            if (c == hero || c.Def.Team == Team.Ally || Perception.Sees(eye.Def, pose, p, c.Lit, _ray))
+            if (c == hero || c.Def.Team == Team.Heroes || Perception.Sees(eye.Def, pose, p, c.Lit, _ray))
             {
                 view.Now.Add(c.Id);
                 view.Visible.Add(c);

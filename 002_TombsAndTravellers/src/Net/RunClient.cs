@@ -367,7 +367,7 @@ public partial class RunClient : Node
             // OnWelcome.
             if (c.Id == Welcome!.YourCreatureId)
             {
-                if ((c.Flags & CreatureFlags.Dead) != 0)
+                if (((CreatureFlags)c.Flags & CreatureFlags.Dead) != 0)
                 {
                     if (!Fallen)
                     {
@@ -411,7 +411,7 @@ public partial class RunClient : Node
 
     void UpdateSolid(CreatureState c)
     {
-        if ((c.Flags & CreatureFlags.Dead) != 0)
+        if (((CreatureFlags)c.Flags & CreatureFlags.Dead) != 0)
         {
             RemoveSolid(c.Id);
             return;
@@ -461,7 +461,7 @@ public partial class RunClient : Node
 
         // Sorting by id keeps the cycle order the same from one snapshot to the next.
         var allies = snapshot.Creatures.Where(c => c.Id != Welcome!.YourCreatureId
-            && Defs.All[c.DefIndex].Team == Team.Party && (c.Flags & CreatureFlags.Dead) == 0)
+            && Defs.All[c.DefIndex].Team == Team.Heroes && ((CreatureFlags)c.Flags & CreatureFlags.Dead) == 0)
             .Select(c => c.Id).Order().ToArray();
         if (allies.Length == 0)
         {
@@ -548,8 +548,8 @@ public partial class RunClient : Node
         var s = c.State;
         hero.Controller.Reset(new Vector3(s.Position.X, s.Position.Y, s.Position.Z),
             new Vector3(s.Velocity.X, s.Velocity.Y, s.Velocity.Z), s.Yaw,
-            new Vector2(s.Knock.X, s.Knock.Y), (s.Flags & CreatureFlags.Leaping) != 0,
-            (s.Flags & CreatureFlags.Climbing) != 0);
+            new Vector2(s.Knock.X, s.Knock.Y), ((CreatureFlags)s.Flags & CreatureFlags.Leaping) != 0,
+            ((CreatureFlags)s.Flags & CreatureFlags.TorchLit) != 0);
         // Without this the snap to the server's state would be blended across frames.
         hero.ResetPhysicsInterpolation();
     }
@@ -561,9 +561,9 @@ public partial class RunClient : Node
     {
         var c = hero.Controller;
         var flags = (c.Leaping ? MoveFlags.Leaping : 0)
-            | (c.TorchLit ? MoveFlags.Torch : 0)
-            | (cmd.Buttons.HasFlag(Buttons.Shift) ? MoveFlags.ShieldStance : 0)
-            | (hero.IsOnFloor() ? MoveFlags.OnFloor : 0)
+            | (c.TorchLit ? MoveFlags.TorchLit : 0)
+            | (cmd.Buttons.HasFlag(Buttons.Quiet) ? MoveFlags.Quiet : 0)
+            | (hero.IsOnFloor() ? MoveFlags.Grounded : 0)
             | (c.Climbing ? MoveFlags.Climbing : 0)
             | (EnemyNearHero(hero) ? MoveFlags.EnemyNear : 0);
         var move = new HeroMove(cmd.Tick, _seq,
@@ -579,7 +579,7 @@ public partial class RunClient : Node
         return LastSnapshot is { } snap
             && Abilities.EnemyNear(new System.Numerics.Vector3(hero.Position.X, hero.Position.Y, hero.Position.Z), hero.Def.Team,
                 snap.Creatures.Where(c => c.Id != hero.Id)
-                    .Select(c => (c.Position, Defs.All[c.DefIndex].Team, (c.Flags & CreatureFlags.Dead) != 0)));
+                    .Select(c => (c.Position, Defs.All[c.DefIndex].Team, ((CreatureFlags)c.Flags & CreatureFlags.Dead) != 0)));
     }
 
     InputCommand? StampCommands(uint stamp)
@@ -670,7 +670,7 @@ public partial class RunClient : Node
         // Sampling at the render tick makes melee claims judge the enemies the player actually
         // saw. ViewDelay travels with the claim.
         return Snapshots.Sample(RenderClock.Tick)
-            .Where(c => c.Id != Welcome?.YourCreatureId && (c.Flags & CreatureFlags.Dead) == 0 && Defs.All[c.DefIndex].Team != own)
+            .Where(c => c.Id != Welcome?.YourCreatureId && ((CreatureFlags)c.Flags & CreatureFlags.Dead) == 0 && Defs.All[c.DefIndex].Team != own)
             .Select(c => (c.Id, c.Position)).ToList();
     }
 
