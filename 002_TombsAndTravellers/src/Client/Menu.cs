@@ -86,6 +86,7 @@ public partial class Menu : Node
     {
         _character = character;
         var play = new Play { Character = character, Back = ShowCharacters };
+        if (Network.LanAddress != "") play.Lan.TargetAddress = Network.LanAddress;
         play.Host = () => HostGame(play);
         play.Join = (host, port) => Enter(host, port, character, "");
         play.JoinCode = code => JoinByCodeSafely(play, code);

@@ -8,6 +8,7 @@ public sealed class NetworkSettings
 {
     private const string Section = "network";
     private const string Key = "noray_host";
+    private const string LanKey = "lan_address";
     private const int DefaultPort = 8890;
     private const int MaxHost = 253;
 
@@ -29,7 +30,12 @@ public sealed class NetworkSettings
         _text = path != "" && file.Load(path) == Error.Ok
             ? file.GetValue(Section, Key, defaultHost).AsString()
             : defaultHost;
+        // A file that did not load leaves the config empty, so the key reads as unset.
+        LanAddress = file.GetValue(Section, LanKey, "").AsString();
     }
+
+    /// <summary>Where the Play screen asks for LAN games; empty for the broadcast address</summary>
+    public string LanAddress { get; }
 
     /// <summary>host or host:port - what the settings page shows</summary>
     public string Text => _forced is var (host, port) ? $"{host}:{port}" : _text;
