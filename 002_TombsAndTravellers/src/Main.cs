@@ -44,11 +44,15 @@ public partial class Main : Node
             : ProjectSettings.GlobalizePath("user://characters"));
         var network = new NetworkSettings("user://settings.cfg", "", options.Noray);
         ClientView view = null;
+        // --drop-after drops the first connection only; the views of the rejoins keep theirs.
+        var dropAfter = options.Plan is BotPlan.JoinCode plan ? plan.DropAfterSeconds : 0;
         var menu = new Menu
         {
             Store = store,
             Network = network,
             HostStartAt = options.StartAt == 0 ? null : options.StartAt,
+            // The port the hosted server listens on: --port, else the server's own default.
+            Host = { Port = options.Port },
             HostReady = bot ? port => GD.Print($"BOT hosting on port {port}") : null,
             ConnectRun = (host, port, character, hostKey, localPort, rejoin) =>
             {
@@ -72,7 +76,7 @@ public partial class Main : Node
                     {
                         Client = client,
                         ToExit = options.ToExit,
-                        DropAfterSeconds = options.Plan is BotPlan.JoinCode code ? code.DropAfterSeconds : 0,
+                        DropAfterSeconds = System.Threading.Interlocked.Exchange(ref dropAfter, 0),
                         Recorder = Recorder(options, client),
                     });
                 return view;

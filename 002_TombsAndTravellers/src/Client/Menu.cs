@@ -376,6 +376,8 @@ public partial class Menu : Node
         // Returning here without counting a try leaves the view to RelayIfSilent, which either
         // clears _relayFor on a welcome or reply, or drops the run itself.
         if (ReferenceEquals(_relayFor, view)) return; // still deciding: the reply keeps it, or hands it back here
+        // A game never reached is not retried: the Play screen says it could not connect.
+        if (!_welcomed) { if (Alive(view)) { DropRun!(); Failed(); } return; }
         // Tries reset on every drop and welcome; at ten tries three seconds apart, a host gone
         // about half a minute shows as lost.
         if (_tries >= MaxTries)
