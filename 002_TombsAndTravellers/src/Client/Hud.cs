@@ -73,7 +73,8 @@ public partial class Hud : Control
         Client.ServerLost += ShowReconnecting;
         Client.LeftRun += () => _leave();
         Client.Refused += why => Lost(Why(why), canRetry: false);
-        Client.HeroFell += () => Watching("You fell. Click to watch an ally");
+        // The server's Spectate may come before the snapshot showing the fall; its ally stays named.
+        Client.HeroFell += () => { if (Client.Watched is null) Watching("You fell. Click to watch an ally"); };
         Client.WatchedChanged += id => Watching($"Watching {Client.NameOf(id)}. Click for the next ally");
         Client.RunFinished += ended =>
         {
