@@ -272,5 +272,6 @@ public sealed class HostJoinTests : IDisposable
         // Its search counts game time, so stepping without sleeping runs it out.
         for (var i = 0; i < 40 && !bot.HasQuit; i++) bot.StepFrames(30);
         Assert.Equal((true, 1), (bot.HasQuit, bot.ExitCode));
+        Assert.Contains("BOT found no game on port 17710 on the LAN", bot.Errors);
     }
 }
