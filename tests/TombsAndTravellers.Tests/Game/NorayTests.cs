@@ -104,6 +104,22 @@ public sealed class NorayTests : IDisposable
         Assert.Equal(served, ((ENetMultiplayerPeer)HudOf(b)!.Client.Multiplayer.MultiplayerPeer).GetPeer(1).GetRemotePort());
     }
 
+    /// <summary>A drop while the direct join still waits for its welcome is left to the relay
+    /// attempt, which joins through noray's relay instead of the game being given up.</summary>
+    [Fact]
+    public void ADropBeforeTheDirectWelcomeIsLeftToTheRelay()
+    {
+        var (a, aPlay) = Game("Ada", $"127.0.0.1:{NorayPort}");
+        var (b, bPlay) = Game("Bea", $"127.0.0.1:{NorayPort}");
+        Press(a, aPlay.HostButton);
+        Assert.True(a.RunUntil(() => HudOf(a)?.HostLabel.Text.StartsWith("Game code: ") == true, 20));
+        JoinCode(b, bPlay, HudOf(a)!.HostLabel.Text["Game code: ".Length..]);
+        Assert.True(b.RunUntil(() => HudOf(b) != null, 10, a));
+        var direct = HudOf(b)!;
+        b.Do(() => { Assert.Null(direct.Client.Welcome); direct.Client.DropConnection(); });
+        Assert.True(b.RunUntil(() => HudOf(b) is { } hud && hud != direct && hud.WaitingRoom?.Names.Text == "Ada\nBea", 20, a));
+    }
+
     public static TheoryData<string?, string, string> Refusals => new()
     {
         { null, "ABCDEF", "Joining by code needs a join server: set it under Options" },
