@@ -254,6 +254,7 @@ public sealed class HostJoinTests : IDisposable
         var (join, joinOut) = Run("--bot", "--join-lan", "17709", "--to-exit", "--character", "Bea", "--data-dir", OwnDir("bea"));
         Assert.True(host.WaitForExit(30_000) && join.WaitForExit(10_000));
         host.WaitForExit();
+        join.WaitForExit();
         Assert.Equal((0, 0), (host.ExitCode, join.ExitCode));
         Assert.Contains("BOT hosting on port 17709", hostOut());
         Assert.Matches("started with 2 heroes", hostOut());

@@ -4,6 +4,7 @@ using Godot.StandIn;
 using TombsAndTravellers.Client;
 using TombsAndTravellers.Client.Screens;
 using TombsAndTravellers.Net;
+using TombsAndTravellers.Rules.Host;
 
 namespace TombsAndTravellers.Tests.Game;
 
@@ -30,6 +31,8 @@ public sealed class NorayTests : IDisposable
         foreach (var a in args) start.ArgumentList.Add(a);
         start.Environment["XDG_DATA_HOME"] = _dir;
         var child = Process.Start(start)!;
+        child.ErrorDataReceived += (_, _) => { };
+        child.BeginErrorReadLine();
         _children.Add(child);
         return child;
     }
@@ -81,6 +84,9 @@ public sealed class NorayTests : IDisposable
     {
         foreach (var host in _hosts) { host.Do(() => Node(host).OfType<Menu>().Single().Host.Stop()); host.Tree.Quit(); host.StepFrames(1); }
         foreach (var child in _children) { if (!child.HasExited) child.Kill(true); child.WaitForExit(); child.Dispose(); }
+        // A bot's hosted server outlives its bot by a moment; it is gone before the next test.
+        if (ServerLock.ReadInfo(Path.Combine(_dir, "godot/app_userdata/TombsAndTravellers/host")) is { } info)
+            try { using var server = Process.GetProcessById(info.Pid); server.Kill(); server.WaitForExit(); } catch (ArgumentException) { }
         Directory.Delete(_dir, true);
     }
 
@@ -148,6 +154,9 @@ public sealed class NorayTests : IDisposable
         lock (_out) code = _out.First(l => l.StartsWith("BOT code "))["BOT code ".Length..];
         var guest = Bot(["--join-code", code, .. option == "--drop-after" ? new[] { option, "3" } : [option], "--character", "Bea"]);
         Assert.True(guest.WaitForExit(40_000) && host.WaitForExit(10_000));
+        // Without a limit, the wait also takes in the last printed lines.
+        guest.WaitForExit();
+        host.WaitForExit();
         Assert.Equal((0, 0), (guest.ExitCode, host.ExitCode));
         Assert.True(Printed(says));
         lock (_out) Assert.Equal(option == "--drop-after" ? 1 : 0, _out.Count(l => l == "BOT dropping the connection"));

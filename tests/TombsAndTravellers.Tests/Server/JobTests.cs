@@ -7,6 +7,7 @@ using TombsAndTravellers.Rules.Run;
 namespace TombsAndTravellers.Tests.Server;
 
 /// <summary>Jobs 13, 14, 16 and 17, started through the main scene as the runner starts them.</summary>
+[Collection("loopback")]
 public class JobTests
 {
     [Fact]

@@ -6,6 +6,7 @@ using TombsAndTravellers.Rules.Sim;
 namespace TombsAndTravellers.Tests.Server;
 
 /// <summary>The run server's rules, through real messages over loopback.</summary>
+[Collection("loopback")]
 public class RunServerTests
 {
     [Fact]
