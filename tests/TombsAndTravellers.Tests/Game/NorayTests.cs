@@ -22,8 +22,17 @@ public sealed class NorayTests : IDisposable
     readonly List<Host> _hosts = [];
     readonly List<string> _out = [];
 
-    public NorayTests() => Assert.Contains("noray listening", Child(Path.Combine(AppContext.BaseDirectory, "Noray"),
-        "--tcp", NorayPort.ToString()).StandardOutput.ReadLine());
+    /// <summary>The Play screen's LAN search asks this machine only.</summary>
+    const string LanSetting = "[network]\nlan_address=\"127.0.0.1\"\n";
+
+    public NorayTests()
+    {
+        // The bots' own user folder, from the XDG_DATA_HOME they are given.
+        var bots = Directory.CreateDirectory(Path.Combine(_dir, "godot", "app_userdata", "TombsAndTravellers")).FullName;
+        File.WriteAllText(Path.Combine(bots, "settings.cfg"), LanSetting);
+        Assert.Contains("noray listening", Child(Path.Combine(AppContext.BaseDirectory, "Noray"),
+            "--tcp", NorayPort.ToString()).StandardOutput.ReadLine());
+    }
 
     Process Child(string exe, params string[] args)
     {
@@ -53,7 +62,7 @@ public sealed class NorayTests : IDisposable
     (Host, Play) Game(string name, string? settings, params string[] args)
     {
         var user = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
-        if (settings != null) File.WriteAllText(Path.Combine(user, "settings.cfg"), $"[network]\nnoray_host=\"{settings}\"\n");
+        File.WriteAllText(Path.Combine(user, "settings.cfg"), LanSetting + (settings != null ? $"noray_host=\"{settings}\"\n" : ""));
         new CharacterStore(Path.Combine(user, "characters")).Create(name, "paladin");
         var host = new Host(Project, args, user);
         _hosts.Add(host);

@@ -49,6 +49,8 @@ sealed class Party : IDisposable
     public Host Game(string name, string cls, params string[] args)
     {
         if (!Directory.Exists(Store(name))) new CharacterStore(Store(name)).Create(name, cls);
+        // The Play screen's LAN search asks this machine only.
+        File.WriteAllText(Path.Combine(Dir, name, "settings.cfg"), "[network]\nlan_address=\"127.0.0.1\"\n");
         var host = Add(new Host(Project, args, Path.Combine(Dir, name)));
         host.StepFrames(2);
         return host;
