@@ -34,7 +34,6 @@ public sealed record Knocked(Vector2 Velocity) : Message;
 // Seq is the move message the corrected state answers.
 public sealed record Corrected(byte Seq, CreatureState State) : Message;
 
-
 /// <summary>
 /// Equality compares Creatures by array reference, so separately built snapshots with equal
 /// contents differ.

@@ -8,6 +8,8 @@ using TombsAndTravellers.Net;
 using TombsAndTravellers.Rules.Characters;
 using TombsAndTravellers.Rules.Host;
 using TombsAndTravellers.Rules.Net;
+using static TombsAndTravellers.Tests.Server.Loop;
+using static TombsAndTravellers.Tests.Game.Party;
 
 namespace TombsAndTravellers.Tests.Game;
 
@@ -18,8 +20,6 @@ namespace TombsAndTravellers.Tests.Game;
 [Collection("loopback")]
 public sealed class HostJoinTests : IDisposable
 {
-    static readonly string Project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-        "../../../../../002_TombsAndTravellers/src"));
     static readonly string Runner = Path.Combine(AppContext.BaseDirectory, "GodotRunner");
     const string LanSetting = "[network]\nlan_address=\"127.0.0.1\"\n";
 
@@ -91,7 +91,6 @@ public sealed class HostJoinTests : IDisposable
         host.StepFrames(2);
     }
 
-    static void Press(Host host, Button button) => Do(host, () => button.EmitSignal(BaseButton.SignalName.Pressed));
 
     static Button ButtonOf(Node screen, string text) => All(screen).OfType<Button>().First(b => b.Text == text);
 

@@ -5,6 +5,8 @@ using TombsAndTravellers.Client;
 using TombsAndTravellers.Client.Screens;
 using TombsAndTravellers.Net;
 using TombsAndTravellers.Rules.Host;
+using static TombsAndTravellers.Tests.Server.Loop;
+using static TombsAndTravellers.Tests.Game.Party;
 
 namespace TombsAndTravellers.Tests.Game;
 
@@ -15,8 +17,6 @@ namespace TombsAndTravellers.Tests.Game;
 public sealed class NorayTests : IDisposable
 {
     const int NorayPort = 19890;
-    static readonly string Project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-        "../../../../../002_TombsAndTravellers/src"));
     readonly string _dir = Directory.CreateTempSubdirectory("tt-noray").FullName;
     readonly List<Process> _children = [];
     readonly List<Host> _hosts = [];
@@ -68,17 +68,9 @@ public sealed class NorayTests : IDisposable
         _hosts.Add(host);
         host.StepFrames(2);
         // The host's server child keeps its lock in this game's folder, and is stopped at the end.
-        Node(host).OfType<Menu>().Single().Host.LockDir = Path.Combine(user, "host");
-        Press(host, Node(host).OfType<Characters>().Single().CharacterButtons.First());
-        return (host, Node(host).OfType<Play>().Single());
-    }
-
-    static IEnumerable<Node> Node(Host host) => host.Root.FindChildren("*", "", true, false).Where(n => !n.IsQueuedForDeletion());
-
-    static void Press(Host host, Button button)
-    {
-        host.Do(() => button.EmitSignal(BaseButton.SignalName.Pressed));
-        host.StepFrames(2);
+        Nodes(host).OfType<Menu>().Single().Host.LockDir = Path.Combine(user, "host");
+        Press(host, Nodes(host).OfType<Characters>().Single().CharacterButtons.First());
+        return (host, Nodes(host).OfType<Play>().Single());
     }
 
     static void JoinCode(Host host, Play play, string code)
@@ -87,11 +79,11 @@ public sealed class NorayTests : IDisposable
         Press(host, play.JoinCodeButton);
     }
 
-    static Hud? HudOf(Host host) => Node(host).OfType<Hud>().FirstOrDefault();
+    static Hud? HudOf(Host host) => Nodes(host).OfType<Hud>().FirstOrDefault();
 
     public void Dispose()
     {
-        foreach (var host in _hosts) { host.Do(() => Node(host).OfType<Menu>().Single().Host.Stop()); host.Tree.Quit(); host.StepFrames(1); }
+        foreach (var host in _hosts) { host.Do(() => Nodes(host).OfType<Menu>().Single().Host.Stop()); host.Tree.Quit(); host.StepFrames(1); }
         foreach (var child in _children) { if (!child.HasExited) child.Kill(true); child.WaitForExit(); child.Dispose(); }
         // A bot's hosted server outlives its bot by a moment; it is gone before the next test.
         if (ServerLock.ReadInfo(Path.Combine(_dir, "godot/app_userdata/TombsAndTravellers/host")) is { } info)

@@ -5,6 +5,7 @@ using TombsAndTravellers.Client.Screens;
 using TombsAndTravellers.Creatures;
 using TombsAndTravellers.Net;
 using TombsAndTravellers.Rules.Characters;
+using static TombsAndTravellers.Tests.Server.Loop;
 
 namespace TombsAndTravellers.Tests.Game;
 
@@ -13,8 +14,6 @@ namespace TombsAndTravellers.Tests.Game;
 /// here in lockstep over loopback.</summary>
 sealed class Party : IDisposable
 {
-    static readonly string Project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-        "../../../../../002_TombsAndTravellers/src"));
     public readonly string Dir = Directory.CreateTempSubdirectory("tt-run").FullName;
     readonly List<Host> _hosts = [];
     public int Port { get; }

@@ -2,6 +2,7 @@ using Godot;
 using Godot.StandIn;
 using TombsAndTravellers.Client.Screens;
 using TombsAndTravellers.Rules.Characters;
+using static TombsAndTravellers.Tests.Server.Loop;
 
 namespace TombsAndTravellers.Tests.Game;
 
@@ -9,8 +10,6 @@ namespace TombsAndTravellers.Tests.Game;
 /// here, with user:// in a folder of the test's own.</summary>
 public sealed class StartTests : IDisposable
 {
-    static readonly string Project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-        "../../../../../002_TombsAndTravellers/src"));
     readonly string _user = Directory.CreateTempSubdirectory("tt-start").FullName;
     readonly List<Host> _hosts = [];
 
