@@ -149,7 +149,7 @@ public sealed class Host
         finally { InProcessFrame = false; }
         _context.Run();
         _fpsFrames++;
-        if ((_fpsTime += seconds) >= 1) { Fps = _fpsFrames / _fpsTime; _fpsFrames = 0; _fpsTime = 0; }
+        if ((_fpsTime += seconds) >= 1) { Fps = _fpsFrames; _fpsFrames = 0; _fpsTime %= 1; }
         if (!Tree.QuitRequested) return;
         Tree.Finish();
         HasQuit = true;

@@ -25,10 +25,10 @@ public sealed class RunTests
 
     static string[] Roster(Host host) => Nodes(host).OfType<Characters>().Single().CharacterButtons.Select(b => b.Text).ToArray();
 
-    static void Hold(Party party, Host host, string action, int frames)
+    static void Hold(Party party, Host host, string action, int frames, Func<bool>? until = null)
     {
         host.Do(() => Input.ActionPress(action));
-        party.Until(() => false, frames);
+        party.Until(until ?? (() => false), frames);
         host.Do(() => Input.ActionRelease(action));
     }
 
@@ -74,6 +74,12 @@ public sealed class RunTests
         Assert.True(moved.Position.DistanceTo(from) > 3);
         Assert.True(moved.Controller.TorchLit);
 
+        // Held against the ladder, the hero climbs and stands on the ledge (its top at 3 m).
+        Hold(party, a, "move_back", 200, () => Hero(a)!.Position.Z > 15.3f);
+        Hold(party, a, "move_left", 150, () => Hero(a)!.Position.X < -17f);
+        Hold(party, a, "move_forward", 120, () => Hero(a)!.Position.Y > 3.85f && Hero(a)!.IsOnFloor());
+        Assert.True(party.Until(() => moved.IsOnFloor() && moved.Position is { Y: > 3.85f, Z: < 15f }, 30));
+
         // A swing at a monster in reach: a damage number, and its hit points fall in the snapshot.
         var monster = Before(party, a);
         Hold(party, a, "primary", 2);
@@ -95,6 +101,11 @@ public sealed class RunTests
             .Except(ClientOf(b).LastSnapshot!.Creatures.Select(c => c.Id)).ToList();
         Assert.NotEmpty(unseen);
         Assert.Empty(unseen.Intersect(View(b)!.Remote.Visuals.Keys));
+
+        // Held against the hall's edge, the hero stays on the floor.
+        Hold(party, b, "move_left", 150);
+        var held = party.Creature(Id(b));
+        Assert.True(held.IsOnFloor() && held.Position.X > -20);
 
         // The overlay shows the link; the sim key turns off only the sim that was configured.
         var overlay = Nodes(b).OfType<StatsOverlay>().Single();
