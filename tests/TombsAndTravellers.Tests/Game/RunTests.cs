@@ -92,9 +92,9 @@ public sealed class RunTests
         ClientOf(b).Transport.Received += (_, m) => { if (m is ArrowEnded e) ended.Add(e.ArrowId); };
         int Flying() => arrows.GetChildren().Count(n => !n.IsQueuedForDeletion());
         var before = Flying();
-        Hold(party, b, "primary", 1);
+        Hold(party, b, "primary", 10, () => Flying() > before);
         Assert.True(Flying() > before);
-        Assert.True(party.Until(() => ended.Count > 0 && Flying() == 0, 150));
+        Assert.True(party.RealUntil(() => ended.Count > 0 && Flying() == 0, 5));
 
         // What the server keeps from this game's snapshot is not drawn.
         var unseen = Nodes(party.ServerHost).OfType<Creature>().Select(c => c.Id)
