@@ -89,9 +89,9 @@ public partial class ArrowView : Node3D
         {
             orig = _predicted[pi].Flight;
             _predicted.RemoveAt(pi);
-            // Read the drawn point before the arc is replaced.
+            // Read the drawn point before the arc and its start tick are replaced.
             var at = orig.Mesh.GlobalPosition;
-            (orig.From, orig.Velocity) = (m.From, m.Velocity);
+            (orig.From, orig.Velocity, orig.Tick) = (m.From, m.Velocity, m.Tick);
             // The offset is measured against the new arc, so next frame the arrow is drawn where
             // it already was and then eases onto the server's path.
             orig.Offset = at - ArcAt(orig, OwnTick());
