@@ -111,7 +111,7 @@ public abstract record Mind(uint Since)
         return current switch
         {
             // Reached the place: keep looking, since what was heard has already gone.
-            Investigate i when Horizontal(self, i.At) <= 1.0f
+            Investigate i when Horizontal(self, i.At) <= ArriveDistance
                 => new Search(tick, i.At, tick + SearchTicks),
 
             // Ran out: stand back down.

@@ -81,7 +81,7 @@ public sealed class HeroInbox
     /// Left well inside the hero's knock expiry, so a ledge it slid off backing
     /// up stops it rather than already having expired.
     /// </summary>
-    static readonly int KnockHoldTicks = (int)Math.Round(30d);
+    static readonly int KnockHoldTicks = 30;
 
     public void Knocked(float speed, uint serverTick)
     {

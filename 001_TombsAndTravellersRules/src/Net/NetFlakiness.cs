@@ -85,7 +85,7 @@ public sealed class NetStats
     {
         if (_sentAt.TryGetValue(ack, out var sent))
         {
-            var ping = nowMs - sent - slack * (1.0 / 30) * 1000;
+            var ping = nowMs - sent - slack * TickClock.TickSeconds * 1000;
             _ping = _ping is { } old ? old + PingSmoothing * (ping - old) : ping;
         }
         foreach (var old in _sentAt.Keys.Where(k => k <= ack).ToList()) _sentAt.Remove(old);

@@ -24,6 +24,6 @@ public sealed class RenderClock
         // The first call, or an error beyond four ticks, jumps straight to the target without
         // gliding.
         if (!_started || Math.Abs(error) > SnapAbove) { Tick = newestSnapshotTick - Behind; _started = true; }
-        else Tick += dtSeconds / (1.0 / 30) * (1 + Math.Clamp(error * Gain, -MaxAdjust, MaxAdjust));
+        else Tick += dtSeconds / TickClock.TickSeconds * (1 + Math.Clamp(error * Gain, -MaxAdjust, MaxAdjust));
     }
 }

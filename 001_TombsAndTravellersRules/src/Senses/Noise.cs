@@ -31,7 +31,7 @@ public static class Perception
     public static bool InDark(byte lit) => lit < LitByte(MinLit);
 
     /// <summary>The eye point of a target, a little above its given centre.</summary>
-    public static Vector3 EyeAt(Vector3 centre) => centre + Vector3.UnitY * 0.65000004f;
+    public static Vector3 EyeAt(Vector3 centre) => centre + Vector3.UnitY * (EyeHeight - Sim.Defs.CentreHeight);
 
     /// <summary>A viewer's line of sight to a target in the world: within his sight range (and his
     /// darkvision's reach in the dark), within his view cone, and unblocked through stone. A cone of

@@ -1,4 +1,5 @@
 using System.Numerics;
+using TombsAndTravellers.Rules.Net;
 
 namespace TombsAndTravellers.Rules.Sim;
 
@@ -23,7 +24,7 @@ public static class Abilities
     public static AbilityDef Get(string id) => All.Single(a => a.Id == id);
 
     public static bool IsReady(AbilityDef def, uint? lastUsedTick, uint tick) =>
-        lastUsedTick is not { } t || tick - t >= (uint)Math.Round(def.Cooldown / (1.0 / 30));
+        lastUsedTick is not { } t || tick - t >= (uint)Math.Round(def.Cooldown / TickClock.TickSeconds);
 
     /// <summary>
     /// With a torch lit, a two-handed primary gives way to the close-range one, which may be empty.
