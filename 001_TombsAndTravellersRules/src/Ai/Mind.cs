@@ -76,7 +76,7 @@ public abstract record Mind(uint Since)
         }
 
         // Seen, but not yet for the reaction time, and not engaged: move toward where it was seen.
-        if (p.SeenId is { } reseen && p.LastKnown is { } re && current is not Engage)
+        if (p.SeenId is not null && p.LastKnown is { } re && current is not Engage)
         {
             // A sighting that is not yet confirmed outranks a heard noise, which is checked
             // further down.

@@ -1,4 +1,5 @@
 using System.Numerics;
+using TombsAndTravellers.Rules.Sim;
 
 namespace TombsAndTravellers.Rules.Net
 {
@@ -9,7 +10,7 @@ namespace TombsAndTravellers.Rules.Net
     public sealed record Died(int CreatureId, byte DefIndex, Vector3 At, int Amount)
         : Event(CreatureId, DefIndex);
     public sealed record AbilityUsed(int CreatureId, byte DefIndex, Vector3 Aim,
-        global::TombsAndTravellers.Rules.Sim.AbilityDef Ability, uint Tick)
+        AbilityDef Ability, uint Tick)
         : Event(CreatureId, DefIndex);
     /// <summary>
     /// Creature-less events pass zero for CreatureId and DefIndex.

@@ -43,8 +43,8 @@ public static class MoveCheck
         // gap over ten counts as ten.
         float seconds = Math.Clamp((int)(next.Tick - last.Tick), 1, MaxGapTicks) * (1f / 30f);
         // The ceilings take whichever the character could reach by walking or by leaping.
-        float horizontalCeiling = Math.Max(def.WalkSpeed, Sim.JumpRules.MaxLeapSpeed(def.JumpReach)) + knockAllowance;
-        float risingCeiling = Math.Max(def.WalkSpeed * 0.5f, Sim.JumpRules.MaxRiseSpeed(def.JumpReach)) + 0.4f * knockAllowance;
+        float horizontalCeiling = Math.Max(def.WalkSpeed, JumpRules.MaxLeapSpeed(def.JumpReach)) + knockAllowance;
+        float risingCeiling = Math.Max(def.WalkSpeed * 0.5f, JumpRules.MaxRiseSpeed(def.JumpReach)) + 0.4f * knockAllowance;
 
         Vector3 d = next.Position - last.Position;
         // Summing the components lets a single test reject NaN, an infinity, or values large

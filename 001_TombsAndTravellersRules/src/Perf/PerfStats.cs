@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using TombsAndTravellers.Rules.Perf;
 
 namespace TombsAndTravellers.Rules.Perf;
 

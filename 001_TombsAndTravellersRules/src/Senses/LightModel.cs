@@ -47,7 +47,7 @@ public static class LightModel
         if (brightest < 1f
             && sun is { } s
             && Inside(s.Outdoors, p)
-            && ray.Clear(p + Vector3.UnitY * Senses.Sun.RayLift, p + s.ToSun * Senses.Sun.RayLength))
+            && ray.Clear(p + Vector3.UnitY * Sun.RayLift, p + s.ToSun * Sun.RayLength))
             brightest = 1f;
         return brightest;
     }

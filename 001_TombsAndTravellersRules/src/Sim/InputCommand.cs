@@ -14,13 +14,13 @@ public record struct InputCommand(
     /// <summary>
     /// Where a jump should land, if it should: the input says where and not how fast.
     /// </summary>
-    System.Numerics.Vector3? JumpTarget = null,
+    Vector3? JumpTarget = null,
     /// <summary>A delay in seconds.</summary>
     float ViewDelay = 0f)
 {
     /// <summary>Standing still, nothing pressed.</summary>
     public static InputCommand Idle(uint tick = 0) => new(
-        tick, System.Numerics.Vector2.Zero, new(float.NaN), default, null);
+        tick, Vector2.Zero, new(float.NaN), default, null);
 
     /// <summary>
     /// This command with only the held buttons kept and no jump.
