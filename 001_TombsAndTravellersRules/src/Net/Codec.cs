@@ -85,7 +85,7 @@ public static class Codec
     private const byte KnownButtons = 0x0F;
 
     /// <summary>
-    /// Whether a message must be delivered rather than dropped (#36). A lost
+    /// Whether a message must be delivered rather than dropped. A lost
     /// geometry packet is wrong once and the next one arrives anyway; a lost
     /// instruction is never repaired. An unrecognised kind is refused.
     /// </summary>
@@ -610,7 +610,7 @@ public static class Codec
 
         // Casting to uint turns a negative value into a huge one, e.g. -1 becomes 4294967295, so
         // one comparison rejects both negatives and indices past the roster. The tick is read only
-        // for AbilyUsed, matching WriteCommon. NoiseMark keeps only its position; its id and def
+        // for AbilityUsed, matching WriteCommon. NoiseMark keeps only its position; its id and def
         // bytes are read and dropped.
         return kind switch
         {

@@ -7,7 +7,7 @@ namespace TombsAndTravellers.Rules.Net;
 public readonly record struct LanGame(ushort Version, int Port, string HostName, byte Heroes, bool Started);
 
 /// <summary>
-/// §3.5 LAN discovery: one host per port, and nothing broadcast over UDP remains
+/// LAN discovery: one host per port, and nothing broadcast over UDP remains
 /// while its game does: the TCP connection is the only packet left over once a
 /// run starts, and the game ends with it.
 /// </summary>

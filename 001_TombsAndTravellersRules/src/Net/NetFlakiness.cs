@@ -54,7 +54,7 @@ public sealed class NetSim(int lagMs, int jitterMs, double loss, int seed)
 }
 
 /// <summary>Late, out-of-order or dropped snapshots must degrade
-/// rather than break (d62): the numbers the diagnostics panel
+/// rather than break: the numbers the diagnostics panel
 /// shows.</summary>
 public sealed class NetStats
 {

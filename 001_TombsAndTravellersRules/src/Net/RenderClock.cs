@@ -2,7 +2,7 @@ namespace TombsAndTravellers.Rules.Net;
 
 /// <summary>Glides between snapshot ticks so remote players move
 /// smoothly; <see cref="Tick"/> runs a few ticks *behind* the
-/// newest snapshot (the d58 interpolation delay — three ticks).</summary>
+/// newest snapshot (the interpolation delay — three ticks).</summary>
 public sealed class RenderClock
 {
     public const double Behind = 3;

@@ -4,7 +4,7 @@ namespace TombsAndTravellers.Rules.Net;
 
 /// <summary>
 /// Server → this client, once, as the first thing it sends: which
-/// creature this connection controls, under <see cref="WorldState.CreatureIds"/>.
+/// creature this connection controls, under <see cref="CreatureState.Id"/>.
 /// </summary>
 /// <remarks>
 /// Shaped exactly like the rest of the wire: arrays, not discriminated unions.

@@ -21,7 +21,7 @@ public static class Ballistics
     /// that distance is the speed squared over g.
     public static readonly float ArrowGravity = 400f / Abilities.Shoot.Range;
 
-    /// By chest height — about where a lapas is centred, and where you mean it.
+    /// By chest height — about where a body is centred, and where you mean it.
     public const float MuzzleAboveCentre = 0.35f;
     public const float FanSpacingDeg = 10f;
 
@@ -69,7 +69,7 @@ public static class Ballistics
     public static Vector3 PositionAt(Vector3 from, Vector3 velocity, float g, float seconds)
         => from + velocity * seconds + new Vector3(0f, -g * seconds * seconds / 2f, 0f);
 
-    /// Above the centre, because a lapas's centre is its torso.
+    /// Above the centre, because a body's centre is its torso.
     public static Vector3 Muzzle(Vector3 centre) => centre + new Vector3(0f, MuzzleAboveCentre, 0f);
 
     /// Spreads the arrows FanSpacingDeg apart around the horizontal aim direction, each launched
