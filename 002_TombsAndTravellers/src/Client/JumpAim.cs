@@ -40,9 +40,9 @@ public partial class JumpAim : Node3D {
 		for (int i = 0; i <= ArcSegments; i++) {
 			// t runs from 0 to leap.Seconds over 17 points. Down is half of 9.8 times t squared,
 			// so at t = 1 the drop is 4.9.
-			float t = leap.Seconds * i / (float)ArcSegments, Down = 4.9f * t * t;
+			float t = leap.Seconds * i / (float)ArcSegments, down = JumpRules.Gravity / 2 * t * t;
 			// Horizontal is two-dimensional, and its Y goes to world Z.
-			_arc.SurfaceAddVertex(feet + new Vector3(leap.Horizontal.X * t, leap.Up * t - Down, leap.Horizontal.Y * t));
+			_arc.SurfaceAddVertex(feet + new Vector3(leap.Horizontal.X * t, leap.Up * t - down, leap.Horizontal.Y * t));
 		}
 		_arc.SurfaceEnd();
 	}

@@ -33,7 +33,7 @@ public partial class LanBrowser : Node {
 	}
 	public override void _Process(double delta) {
 		_clock += delta;
-		bool WasBlnk = false;
+		bool changed = false;
 		// _nextAsk starts at zero, so the first frame asks straight away.
 		if (_clock >= _nextAsk) {
 			// Ask again every second, since a game may start while we sit at the menu.
@@ -46,15 +46,15 @@ public partial class LanBrowser : Node {
 			if (Lan.Decode(data) is { } game) {
 				// A change is flagged only for a new host or a different listing. A repeat reply
 				// just refreshes the stamp.
-				WasBlnk |= !_games.TryGetValue(host, out var old) || old.Game != game;
+				changed |= !_games.TryGetValue(host, out var old) || old.Game != game;
 				_games[host] = (game, _clock);
 			}
 		}
 		// ToArray gathers stale hosts before removal, since changing the dictionary
 		// mid-enumeration throws. Asking each second, a host survives about three missed replies.
 		foreach (string host in _games.Where(g => _clock - g.Value.Seen > ForgetAfter).Select(g => g.Key).ToArray())
-			WasBlnk |= _games.Remove(host);
-		if (WasBlnk) Changed?.Invoke();
+			changed |= _games.Remove(host);
+		if (changed) Changed?.Invoke();
 	}
 	public override void _ExitTree() => _udp.Close();
 }

@@ -162,10 +162,10 @@ public partial class MeleeAim : Node3D
             _rings[i].Visible = true;
             // Each hit id is looked up again in the same enemies sequence. If ids repeat, the
             // centre of the first match is used.
-            System.Numerics.Vector3 in_reach = enemies.First(e => e.Id == hit[i]).Position;
+            System.Numerics.Vector3 inReach = enemies.First(e => e.Id == hit[i]).Position;
             // Uses the same downward offset as the hero's feet, so the rings sit at the wedge's
             // height relative to each centre.
-            _rings[i].GlobalPosition = new Vector3(in_reach.X, in_reach.Y - 0.86f, in_reach.Z);
+            _rings[i].GlobalPosition = new Vector3(inReach.X, inReach.Y - 0.86f, inReach.Z);
         }
 
         // Rings left over from a frame with more hits are hidden, not removed, and can be reused

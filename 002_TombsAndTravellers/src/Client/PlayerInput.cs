@@ -138,10 +138,10 @@ public partial class PlayerInput: Node
         bool aimClick = heldNow && !_jumpHeld;
         _jumpHeld = heldNow;
         // A secondary click or cancel drops the jump aim
-        bool overHud = secondary || Input.IsActionPressed("ui_cancel");
+        bool cancel = secondary || Input.IsActionPressed("ui_cancel");
 
         // Cancel beats holding, even while jump_aim is still down.
-        if (_aimingJump && overHud)
+        if (_aimingJump && cancel)
         {
             _aimingJump = false;
             _jumpTarget = null;

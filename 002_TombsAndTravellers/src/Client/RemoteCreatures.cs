@@ -23,7 +23,7 @@ public partial class RemoteCreatures : Node3D
 	private readonly HashSet<int> _ragdolled = [];
 
 	// dolls that left sight and are clearing away, with how long is left
-	private readonly List<(int, Doll, float)> _fadingOut = [];
+	private readonly List<(int Id, Doll Doll, float Left)> _fadingOut = [];
 
 	private readonly StandardMaterial3D _otherMaterial = new() { AlbedoColor = OtherGrey };
 	private readonly StandardMaterial3D _monsterMaterial = new() { AlbedoColor = MonsterGrey };
@@ -85,13 +85,13 @@ public partial class RemoteCreatures : Node3D
 				// a creature that drew back from the light and came again is
 				// the same figure still, so it reappears rather than being
 				// formed new behind where it stood a moment ago
-				int fading = _fadingOut.FindIndex(f => f.Item1 == c.Id);
+				int fading = _fadingOut.FindIndex(f => f.Id == c.Id);
 				if (fading >= 0)
 				{
-					v = _visuals[c.Id] = _fadingOut[fading].Item2;
+					v = _visuals[c.Id] = _fadingOut[fading].Doll;
 					// The time left to fade out turns back into how far it had faded in: 0.15 s
 					// left of 0.3 gives 0.5, the strength it was showing, so it does not jump.
-					_opacity[c.Id] = _fadingOut[fading].Item3 / FadeSeconds;
+					_opacity[c.Id] = _fadingOut[fading].Left / FadeSeconds;
 					_fadingOut.RemoveAt(fading);
 					v.Resume();
 				}
@@ -130,12 +130,12 @@ public partial class RemoteCreatures : Node3D
 
 			v.Position = new Vector3(c.Position.X, c.Position.Y, c.Position.Z);
 			v.Rotation = new Vector3(0, c.Yaw, 0);
-			bool attacking = ((CreatureFlags)c.Flags & CreatureFlags.Leaping) != 0;
+			bool leaping = ((CreatureFlags)c.Flags & CreatureFlags.Leaping) != 0;
 			// rising or falling shows in the pose first, so a leap still
 			// stands them upright however fast they rise
 			v.Animate(new Vector3(c.Velocity.X, c.Velocity.Y, c.Velocity.Z),
-				c.Yaw, attacking || Math.Abs(c.Velocity.Y) > AirborneSpeedY,
-				attacking, ((CreatureFlags)c.Flags & CreatureFlags.Kneeling) != 0, def.QuietSpeed);
+				c.Yaw, leaping || Math.Abs(c.Velocity.Y) > AirborneSpeedY,
+				leaping, ((CreatureFlags)c.Flags & CreatureFlags.Kneeling) != 0, def.QuietSpeed);
 
 			// seen in the dark but not behind the light, and still near enough
 			// for its own senses to have answered: a plain figure takes vivid

@@ -45,8 +45,6 @@ namespace TombsAndTravellers.Creatures
 			.Select(entry => new CooldownMark(Abilities.Get(entry.Key.Ability), entry.Value))
 			.ToArray();
 
-		private const float NetworkBarTicks = 10f;
-
 		/// <summary>
 		/// How far back an attack looks at the world, in ticks. A claimed view delay is clamped to it, so a client
 		/// cannot reach any further back.
@@ -160,7 +158,7 @@ namespace TombsAndTravellers.Creatures
 				}
 			}
 			// A swing makes noise and spends its cooldown even when it hits nothing.
-			_noises.Add(new Noise(user.Position.ToNum(), NetworkBarTicks, user.Id));
+			_noises.Add(new Noise(user.Position.ToNum(), SoundModel.Blow, user.Id));
 			return true;
 		}
 
@@ -205,7 +203,7 @@ namespace TombsAndTravellers.Creatures
 					Strike(user, given, target, facing);
 				}
 			}
-			_noises.Add(new Noise(user.Position.ToNum(), NetworkBarTicks, user.Id));
+			_noises.Add(new Noise(user.Position.ToNum(), SoundModel.Blow, user.Id));
 			// The cooldown is spent even when no named target was hit.
 			_lastUsed[(user.Id, given.Id)] = claim.Tick;
 			_announce(new AbilityUsed(user.Id, user.DefIndex, claim.Aim, given, claim.Tick));

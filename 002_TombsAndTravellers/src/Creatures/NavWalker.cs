@@ -76,8 +76,8 @@ public sealed class NavWalker
 
     /// Whether any segment of the current path is the named link
     public bool PathCrossesLink(string linkName) =>
-        _types.Index().Any(t => t.Item2 == (int)NavigationPathQueryResult3D.PathSegmentType.Link &&
-                                _links.ById((ulong)_owners[t.Item1])?.Name == linkName);
+        _types.Index().Any(t => t.Item == (int)NavigationPathQueryResult3D.PathSegmentType.Link &&
+                                _links.ById((ulong)_owners[t.Index])?.Name == linkName);
 
     public Walk Steer(Vector3 goal, uint tick)
     {
@@ -254,11 +254,11 @@ public sealed class NavWalker
             ResetProgress(tick);
             return new Walk(System.Numerics.Vector2.Zero, null, null);
         }
-        var outward = ladder.TowardWall;
-        var face = feet + new Vector3(outward.X, 0, outward.Y) * FaceDistance;
+        var towardWall = ladder.TowardWall;
+        var face = feet + new Vector3(towardWall.X, 0, towardWall.Y) * FaceDistance;
         // Climb direction follows whether the exit is above the feet; the face point lies
         // FaceDistance toward the wall at feet height.
-        return new Walk(GodotVectors.ToNum(exit.Y > feet.Y ? outward : -outward),
+        return new Walk(GodotVectors.ToNum(exit.Y > feet.Y ? towardWall : -towardWall),
                         null, GodotVectors.ToNum(face));
     }
 

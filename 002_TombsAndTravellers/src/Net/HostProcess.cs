@@ -71,17 +71,17 @@ public sealed partial class HostProcess: Node
             noray: Noray);
 
         // Each argument is added separately, so spaces in paths need no quoting.
-        var info0 = new ProcessStartInfo(OS.GetExecutablePath()) { UseShellExecute = false };
+        var startInfo = new ProcessStartInfo(OS.GetExecutablePath()) { UseShellExecute = false };
         foreach (var a in args)
         {
-            info0.ArgumentList.Add(a);
+            startInfo.ArgumentList.Add(a);
         }
 
         // Only releases the old handle; a still-running earlier child is not stopped here.
         _child?.Dispose();
         try
         {
-            _child = Process.Start(info0);
+            _child = Process.Start(startInfo);
         }
         catch (System.ComponentModel.Win32Exception e)
         {

@@ -45,8 +45,8 @@ public static class Noray
             if (oid == null || pid == null) { link.Dispose(); return null; }
             // The caller's token goes here rather than reach's, so this step is bounded by
             // UdpSeconds and not by whatever remains of the TcpSeconds deadline.
-            var port2 = await RegisterUdp(link.Ip, pid, o, ct);
-            if (port2 is not { } udp) { link.Dispose(); return null; }
+            var udpPort = await RegisterUdp(link.Ip, pid, o, ct);
+            if (udpPort is not { } udp) { link.Dispose(); return null; }
             return new NorayHost(link, oid, udp, o);
         }
         catch (Exception ex) when (ex is OperationCanceledException or ArgumentException or SocketException)
