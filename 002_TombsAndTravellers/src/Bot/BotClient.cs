@@ -3,6 +3,7 @@ using System;
 using TombsAndTravellers.Net;
 using TombsAndTravellers.Perf;
 using TombsAndTravellers.Rules.Net;
+using TombsAndTravellers.Rules.Perf;
 using TombsAndTravellers.Rules.Run;
 using TombsAndTravellers.Rules.Sim;
 using TombsAndTravellers.Creatures;
@@ -37,7 +38,7 @@ public partial class BotClient : Node
     /// With a recorder the run lasts 80 seconds; recording starts at 10, so 70 seconds are
     /// recorded.
     /// </summary>
-    double RunLength => Recorder != null ? 80 : RunSeconds;
+    double RunLength => Recorder != null ? PerfScenario.WarmUpSeconds + PerfScenario.MeasuredSeconds + PerfScenario.TailSeconds : RunSeconds;
 
     public override void _Ready()
     {
@@ -110,8 +111,8 @@ public partial class BotClient : Node
         // What the server says is here, not what the renderer shows.
         foreach (var c in Client.LastSnapshot?.Creatures ?? System.Array.Empty<CreatureState>())
         {
-            // Skips the hero's own team and any creature with flag bit 1 set.
-            if (Defs.All[c.DefIndex].Team == hero.Def.Team || (c.Flags & 1) != 0) continue;
+            // Skips the hero's own team and any dead creature.
+            if (Defs.All[c.DefIndex].Team == hero.Def.Team || ((CreatureFlags)c.Flags & CreatureFlags.Dead) != 0) continue;
             var d = System.Numerics.Vector3.DistanceSquared(c.Position, new(hero.Position.X, hero.Position.Y, hero.Position.Z));
             if (d < bestDistance) { bestDistance = d; best = c.Position; }
         }
@@ -141,7 +142,7 @@ public partial class BotClient : Node
         var second = (int)_elapsed;
         var canCast = false;
         foreach (var c in Client.LastSnapshot?.Creatures ?? System.Array.Empty<CreatureState>())
-            if (c.Id == Client.Welcome?.YourCreatureId) canCast = (c.Flags & 4) == 0;
+            if (c.Id == Client.Welcome?.YourCreatureId) canCast = ((CreatureFlags)c.Flags & CreatureFlags.TorchLit) == 0;
         var paladin = Client.Hero?.Def == Defs.Paladin && canCast;
         // Casts on the first eligible frame of each whole second, so at 3.2 and 3.9 seconds it
         // casts only once.
@@ -183,7 +184,7 @@ public partial class BotClient : Node
             return;
         }
         _elapsed += delta;
-        if (Recorder != null && !_recording && _elapsed >= 10)
+        if (Recorder != null && !_recording && _elapsed >= PerfScenario.WarmUpSeconds)
         {
             _recording = true;
             Recorder.Begin();

@@ -190,7 +190,7 @@ public partial class ArrowView : Node3D
         // Ticks become seconds at 30 a second: 15 ticks is 0.5 s. Fractional ticks give movement
         // between ticks.
         var p = Ballistics.PositionAt(f.From, f.Velocity, Ballistics.ArrowGravity,
-            (float)((tick - f.Tick) * (1.0 / 30)));
+            (float)((tick - f.Tick) * TickClock.TickSeconds));
         return new Vector3(p.X, p.Y, p.Z);
     }
 
@@ -198,7 +198,7 @@ public partial class ArrowView : Node3D
     {
         // drawn where it will be at this tick — ballistics on the tick clock
         // (30 ticks a second); hidden before its tick
-        float dt = (float)((tick - f.Tick) * (1.0 / 30));
+        float dt = (float)((tick - f.Tick) * TickClock.TickSeconds);
         // A flight whose tick has not come yet on its clock stays hidden.
         f.Mesh.Visible = dt >= 0;
         if (!f.Mesh.Visible || f.Stopped) return; // hidden or come to rest: left where they are

@@ -167,7 +167,7 @@ public partial class Feedback : Node3D {
         if (light == null) {
             // Turning off a carrier that has no light creates nothing.
             if (!on) return;
-            light = new OmniLight3D { Name = "TorchLight", OmniRange = 8f, LightColor = new Color(1f, 0.8f, 0.5f), Position = Godot.Vector3.Up * height };
+            light = new OmniLight3D { Name = "TorchLight", OmniRange = Rules.Senses.Light.TorchReach, LightColor = new Color(1f, 0.8f, 0.5f), Position = Godot.Vector3.Up * height };
             carrier.AddChild(light);
         }
         light.Visible = on;

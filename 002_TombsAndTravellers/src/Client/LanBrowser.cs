@@ -14,7 +14,7 @@ public partial class LanBrowser : Node {
 
 	/// <summary>Where to ask after them. Defaults to broadcast on the local segment.</summary>
 	public string TargetAddress { get; set; } = "255.255.255.255";
-	public int TargetPort { get; set; } = 7778;
+	public int TargetPort { get; set; } = Lan.Port;
 	private double _nextAsk;
 
 	/// <summary>The host's address with the game it listed.</summary>
@@ -38,7 +38,7 @@ public partial class LanBrowser : Node {
 		if (_clock >= _nextAsk) {
 			// Ask again every second, since a game may start while we sit at the menu.
 			_nextAsk = _clock + AskEvery;
-			_udp.PutPacket(Lan.Query(3));
+			_udp.PutPacket(Lan.Query(Codec.Version));
 		}
 		while (_udp.GetAvailablePacketCount() > 0) {
 			var data = _udp.GetPacket();

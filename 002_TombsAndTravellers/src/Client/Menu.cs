@@ -118,7 +118,7 @@ public partial class Menu : Node
             for (int waited = 0; waited < LanSearchSeconds * 2 && IsInstanceValid(this); waited++)
             {
                 var found = play.Lan.Games.FirstOrDefault(g =>
-                    g.Game.Version == 3
+                    g.Game.Version == Codec.Version
                     && !g.Game.Started && g.Game.Port == port);
                 if (found.Address is not null) { play.Join!(found.Address, found.Game.Port); return; }
                 await ToSignal(GetTree().CreateTimer(0.5), SceneTreeTimer.SignalName.Timeout);

@@ -111,7 +111,7 @@ public partial class PlayerInput: Node
                 ? [own.GetRid()] : [];
             var hit = Rig.GetWorld3D().DirectSpaceState.IntersectRay(
                 PhysicsRayQueryParameters3D.Create(origin, origin + normal * AimRayLength, WorldLayer | CreatureLayer, skip));
-            Plane floor = new(Godot.Vector3.Up, heroNode.GlobalPosition.Y - 0.95f);
+            Plane floor = new(Godot.Vector3.Up, heroNode.GlobalPosition.Y - Defs.CentreHeight);
             Godot.Vector3? spot = hit.Count > 0
                 ? hit["position"].AsVector3()
                 : floor.IntersectsRay(origin, normal);
@@ -152,14 +152,14 @@ public partial class PlayerInput: Node
         {
             _aimingJump = true;
             // The jump is planned from the hero's chest
-            Godot.Vector3 chest = cr.Position - Godot.Vector3.Up * 0.95f;
+            Godot.Vector3 chest = cr.Position - Godot.Vector3.Up * Defs.CentreHeight;
             var (check, target) = Controller.PlanJump(
                 cr.GetWorld3D().DirectSpaceState, chest, cr.Def.JumpReach, _jumpProbe);
             // The target is kept only when the plan checks out and the hero can leap; otherwise
             // the release sends no jump.
             bool charged = check.Ok && cr.Controller.CanLeap(NextTick());
             _jumpAim.Draw(chest, target, charged, JumpRules.Launch(
-                new(chest.X, chest.Y, chest.Z), new(target.X, target.Y, target.Z), 9.8f, 30f / 900f));
+                new(chest.X, chest.Y, chest.Z), new(target.X, target.Y, target.Z), Controller.Gravity, Controller.TickDelta));
             _jumpTarget = charged ? new System.Numerics.Vector3(target.X, target.Y, target.Z) : null;
         }
         else if (_aimingJump)

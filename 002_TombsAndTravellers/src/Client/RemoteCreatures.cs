@@ -271,7 +271,7 @@ public partial class RemoteCreatures : Node3D
 	private Doll MakeVisual(CreatureDef def)
 	{
 		// Only goblin_archer has a modelled scene.
-		PackedScene scene = def.Id == "goblin_archer" ? _goblin : _placeholder;
+		PackedScene scene = def.Id == Defs.GoblinArcher.Id ? _goblin : _placeholder;
 		var doll = scene.Instantiate<Doll>();
 		doll.PhysicsInterpolationMode = PhysicsInterpolationModeEnum.On;
 		doll.MaterialOverride = def.Team == Team.Monsters ? _monsterMaterial : _otherMaterial;

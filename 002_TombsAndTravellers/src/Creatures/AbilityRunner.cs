@@ -100,7 +100,7 @@ namespace TombsAndTravellers.Creatures
 				}
 				_arrows.RemoveAt(i);
 				_announce(new ArrowEnded(arrow.Id, tick, at));
-				_noises.Add(new Noise(at, 5f, arrow.ShooterId));
+				_noises.Add(new Noise(at, SoundModel.ArrowImpact, arrow.ShooterId));
 				if (arrow.Victim is { } victim)
 				{
 					_hurts.Add(new Hurt(victim.Id, arrow.From, arrow.ShooterId));
@@ -133,7 +133,7 @@ namespace TombsAndTravellers.Creatures
 			{
 				// Undead are checked first, so an undead ally is harmed, not healed. The user is
 				// within range of itself and is healed too.
-				if (creature.Def.Traits.Contains("Undead"))
+				if (creature.Def.Traits.Contains(Defs.Undead))
 				{
 					creature.Damage(def.Damage);
 					_hurts.Add(new Hurt(creature.Id, user.Position.ToNum(), user.Id));
@@ -296,7 +296,7 @@ namespace TombsAndTravellers.Creatures
 		{
 			// Ticks become seconds at 30 per tick-second: 15 ticks after firing is 0.5 s of
 			// flight.
-			var p = Ballistics.PositionAt(From, Velocity, Ballistics.ArrowGravity, (tick - FireTick) * (1f / 30f));
+			var p = Ballistics.PositionAt(From, Velocity, Ballistics.ArrowGravity, (tick - FireTick) * Controller.TickDelta);
 			return new Vector3(p.X, p.Y, p.Z);
 		}
 

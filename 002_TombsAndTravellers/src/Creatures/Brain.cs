@@ -88,7 +88,7 @@ public sealed class Brain
         if (!_looking) _lookStart = null;
 
         var walk = walkTo is { } p
-            ? _walker.Steer(new Godot.Vector3(p.X, p.Y - 0.95f, p.Z), tick) : default(Walk);
+            ? _walker.Steer(new Godot.Vector3(p.X, p.Y - Defs.CentreHeight, p.Z), tick) : default(Walk);
         // Stored after Mind.Next, so the mind sees this tick's Stuck only on the next tick.
         _percept = _percept with { Stuck = walk.Stuck };
         // Separation from same-side bodies, only while KeepsApart allows it.
@@ -113,7 +113,7 @@ public sealed class Brain
         var move = Separation.Combine(away, pathMove);
         // Predicted feet after one tick of the combined move: at WalkSpeed 3 and full input that
         // is 0.1 m ahead.
-        var to = _body.Position - Godot.Vector3.Up * 0.95f
+        var to = _body.Position - Godot.Vector3.Up * Defs.CentreHeight
             + new Godot.Vector3(move.X, 0, move.Y) * _body.Def.WalkSpeed * Controller.TickDelta;
         var map = _body.GetWorld3D().NavigationMap;
         var edge = NavigationServer3D.MapGetClosestPoint(map, to);
@@ -199,7 +199,7 @@ public sealed class Brain
         Engage engage => FightStep(engage, self),
 
         // Walk to the point; once there, look around rather than standing frozen on the spot.
-        Search s => Mind.Horizontal(self, s.At) > 1f
+        Search s => Mind.Horizontal(self, s.At) > Mind.ArriveDistance
             ? ((Vector3?)s.At, null, false)
             : (null, (Vector3?)LookAround(tick, self), false),
 

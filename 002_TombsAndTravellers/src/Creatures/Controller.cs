@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using TombsAndTravellers.Rules.Net;
+using TombsAndTravellers.Rules.Senses;
 using TombsAndTravellers.Rules.Sim;
 using TombsAndTravellers.World;
 
@@ -244,9 +245,9 @@ public sealed class Controller
             return;
         }
         _stepClock += TickDelta * ticks;
-        if (_stepClock < 0.5f) return;
-        _stepClock -= 0.5f;
-        Footstep = quiet ? 1.5f : 6f;
+        if (_stepClock < SoundModel.FootstepSeconds) return;
+        _stepClock -= SoundModel.FootstepSeconds;
+        Footstep = quiet ? SoundModel.QuietStep : SoundModel.WalkStep;
     }
 
     private static Vector2 ClampedMove(System.Numerics.Vector2 input)
@@ -286,13 +287,13 @@ public sealed class Controller
 
     /// <summary>Alive, not already leaping, standing, and a second past the last jump.</summary>
     public bool CanLeap(uint tick) =>
-        !_body.Dead && !Leaping && tick - _lastJumpTick >= 1f / TickDelta && IsStanding();
+        !_body.Dead && !Leaping && tick - _lastJumpTick >= JumpRules.CooldownSeconds / TickDelta && IsStanding();
 
     private bool TryLeap(uint tick, Vector3 target)
     {
         if (!CanLeap(tick)) return false;
         // Feet sit 0.95 below the body origin, the same offset Brain uses.
-        var feet = _body.Position - Vector3.Up * 0.95f;
+        var feet = _body.Position - Vector3.Up * Defs.CentreHeight;
         var (check, landing) = PlanJump(_body.GetWorld3D().DirectSpaceState, feet, _body.Def.JumpReach, target);
         if (!check.Ok) return false;
         var leap = JumpRules.Launch(new System.Numerics.Vector3(feet.X, feet.Y, feet.Z),

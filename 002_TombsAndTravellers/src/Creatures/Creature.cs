@@ -17,7 +17,7 @@ public partial class Creature : CharacterBody3D
 
     // The light a creature carries: its torch, one unit above its feet.
     public Light CarriedLight =>
-        new(GodotVectors.ToNum(GlobalPosition + Vector3.Up), 8f, Controller.TorchLit);
+        new(GodotVectors.ToNum(GlobalPosition + Vector3.Up), Light.TorchReach, Controller.TorchLit);
 
     public float Lit { get; set; }
 
@@ -57,7 +57,7 @@ public partial class Creature : CharacterBody3D
     // from in front.
     public int AfterShield(Vector3 attackerAt, int damage)
     {
-        if (!Def.Traits.Contains("Shield") || Controller.TorchLit)
+        if (!Def.Traits.Contains(Defs.Shield) || Controller.TorchLit)
             return damage;
         Vector3 toAttacker = attackerAt - Position;
         Vector3 front = -GlobalBasis.Z;

@@ -1,6 +1,7 @@
 using System.Linq;
 using Godot;
 using TombsAndTravellers.Rules;
+using TombsAndTravellers.Rules.Sim;
 using TombsAndTravellers.World;
 
 namespace TombsAndTravellers.Creatures;
@@ -88,7 +89,7 @@ public sealed class NavWalker
             _gaveUp = false;
             _stuckWindows = 0;
         }
-        var feet = _body.GlobalPosition - Vector3.Up * 0.95f;
+        var feet = _body.GlobalPosition - Vector3.Up * Defs.CentreHeight;
         // Unsigned tick difference; more than ResumeGapTicks without a Steer call counts as a
         // resume.
         bool resumed = tick - _lastSteer > ResumeGapTicks;

@@ -9,7 +9,7 @@ namespace TombsAndTravellers.Net;
 /// </summary>
 public partial class LanAnswer : Node
 {
-    public int ListenPort { get; set; } = 7778;
+    public int ListenPort { get; set; } = Lan.Port;
 
     /// <summary>What to tell the asking players, read when a query arrives.</summary>
     public System.Func<LanGame>? Describe { get; set; }

@@ -33,7 +33,7 @@ public static class Noray
     /// </summary>
     public static async Task<NorayHost> RegisterHost(string host, int port, CancellationToken ct, NorayOptions options = null)
     {
-        var o = options ?? new NorayOptions(8809, 5, 5, 8, 5, 0.1);
+        var o = options ?? new NorayOptions();
         NorayLink link = null;
         try
         {
@@ -63,7 +63,7 @@ public static class Noray
     /// </summary>
     public static async Task<NorayJoin> Join(string host, int port, string code, CancellationToken ct, bool relayOnly = false, NorayOptions options = null)
     {
-        var o = options ?? new NorayOptions(8809, 5, 5, 8, 5, 0.1);
+        var o = options ?? new NorayOptions();
         // Only one guest link is held at a time, so starting a new join closes the previous
         // session's link.
         _guestLink?.Dispose(); // a link that outlived its game

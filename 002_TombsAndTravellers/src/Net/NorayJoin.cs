@@ -98,7 +98,7 @@ public sealed class NorayHost : System.IDisposable
     /// <param name="port">The port they are to go to.</param>
     private async Task Blast(string ip, int port)
     {
-        byte[] packet = NorayHandshake.Bytes("$rwx");
+        byte[] packet = NorayHandshake.Bytes(NorayHandshake.Blast);
 
         try
         {

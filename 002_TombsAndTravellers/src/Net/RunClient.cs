@@ -129,7 +129,7 @@ public partial class RunClient : Node
         // Start of the round trip timed in OnWelcome.
         _helloMs = Transport.NowMs();
         // An empty name falls back to the ticket.
-        Transport.Send(ServerPeer, new Hello(3, _ticket, _name == "" ? _ticket : _name, _class, _hostKey), reliable: true);
+        Transport.Send(ServerPeer, new Hello(Codec.Version, _ticket, _name == "" ? _ticket : _name, _class, _hostKey), reliable: true);
     }
 
     void OnConnectionFailed()

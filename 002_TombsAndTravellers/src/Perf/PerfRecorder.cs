@@ -85,7 +85,7 @@ public partial class PerfRecorder : Node
 
         var elapsed = ((long)Time.GetTicksUsec() - _startUsec) / 1e6;
         // Finish clears _running, so later frames or ticks are not sampled.
-        if (elapsed >= 60 || _count == _samples.Length) Finish(elapsed);
+        if (elapsed >= PerfScenario.MeasuredSeconds || _count == _samples.Length) Finish(elapsed);
     }
 
     void Finish(double seconds)

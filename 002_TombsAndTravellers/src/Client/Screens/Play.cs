@@ -2,6 +2,7 @@ using System;
 using Godot;
 using TombsAndTravellers.Rules;
 using TombsAndTravellers.Rules.Characters;
+using TombsAndTravellers.Rules.Net;
 
 namespace TombsAndTravellers.Client.Screens;
 
@@ -94,8 +95,8 @@ public partial class Play : Screen
         foreach (var child in LanList.GetChildren(false)) child.QueueFree();
         foreach (var (address, game) in Lan.Games)
         {
-            // Only version 3 hosts can be joined. Others are still listed, marked and disabled.
-            bool compatible = game.Version == 3;
+            // Only hosts of this version can be joined. Others are still listed, marked and disabled.
+            bool compatible = game.Version == Codec.Version;
             Button button = AddButton(
                 LanList,
                 $"{game.HostName}, {game.Heroes} {(game.Heroes == 1 ? "hero" : "heroes")}" +
