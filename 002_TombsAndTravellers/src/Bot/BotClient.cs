@@ -78,7 +78,7 @@ public partial class BotClient : Node
         var box = ((Godot.BoxShape3D)portal.GetNode<Godot.CollisionShape3D>("Shape").Shape).Size;
         // Aims at the bottom of the exit box, its centre height minus half its size: a centre at 3
         // with a size of 4 gives 3 - 4/2 = 1.
-        _exit = new((float)portal.GlobalPosition.X, (float)portal.GlobalPosition.Y - box.Y / 2, (float)portal.GlobalPosition.Z);
+        _exit = new(portal.GlobalPosition.X, portal.GlobalPosition.Y - box.Y / 2, portal.GlobalPosition.Z);
         Client.RunFinished += Report;
     }
 

@@ -63,7 +63,7 @@ namespace TombsAndTravellers.Creatures
 			}
 			var def = Abilities.Get(id);
 			bool known = _lastUsed.TryGetValue((user.Id, id), out uint last);
-			if (!Abilities.IsReady(def, known ? last : (uint?)null, cmd.Tick))
+			if (!Abilities.IsReady(def, known ? last : null, cmd.Tick))
 			{
 				return false;
 			}
@@ -181,7 +181,7 @@ namespace TombsAndTravellers.Creatures
 				return false;
 			}
 			bool known = _lastUsed.TryGetValue((user.Id, given.Id), out uint last);
-			if (!Abilities.IsReady(given, known ? last : (uint?)null, claim.Tick))
+			if (!Abilities.IsReady(given, known ? last : null, claim.Tick))
 			{
 				return false;
 			}

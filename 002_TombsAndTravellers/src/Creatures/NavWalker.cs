@@ -30,14 +30,14 @@ public sealed class NavWalker
     /// 1/30 s step this is 15.
     /// </summary>
     internal static readonly uint RepathTicks =
-        (uint)Mathf.Ceil(RepathSeconds / (float)Controller.TickDelta);
+        (uint)Mathf.Ceil(RepathSeconds / Controller.TickDelta);
     const float ReachPoint = .3f;
     const float ReachHeight = .5f;
     const float StuckProgress = .5f;
     const float StuckSeconds = 2f;
     const float LinkSeconds = 10f;
-    static readonly uint StuckTicks = (uint)Mathf.Ceil(StuckSeconds / (float)Controller.TickDelta);
-    static readonly uint LinkTicks = (uint)Mathf.Ceil(LinkSeconds / (float)Controller.TickDelta);
+    static readonly uint StuckTicks = (uint)Mathf.Ceil(StuckSeconds / Controller.TickDelta);
+    static readonly uint LinkTicks = (uint)Mathf.Ceil(LinkSeconds / Controller.TickDelta);
     const int StuckGiveUp = 2;
     const float FaceDistance = 5;
 
@@ -143,7 +143,7 @@ public sealed class NavWalker
             return new Walk(System.Numerics.Vector2.Zero, null, null);
         // close enough is arrived (one physics step of travel may cover
         // the last stretch to the point)
-        var step = Mathf.Max(ReachPoint, _body.Def.WalkSpeed * (float)Controller.TickDelta);
+        var step = Mathf.Max(ReachPoint, _body.Def.WalkSpeed * Controller.TickDelta);
         var target = _path[_next];
         var d = new Vector2(target.X - feet.X, target.Z - feet.Z);
         if (d.Length() <= step && Mathf.Abs(target.Y - feet.Y) <= ReachHeight)

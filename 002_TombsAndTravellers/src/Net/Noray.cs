@@ -91,12 +91,10 @@ public static class Noray
     }
     static async Task<NorayJoin> JoinOver(NorayLink link, string pid, string code, bool relayOnly, NorayOptions o, CancellationToken ct)
     {
-        int local; // our registered UDP port
         // If Register timed out before a pid arrived, there is nothing to register over UDP, so
         // the join is Unreachable.
         var udp = pid == null ? null : await RegisterUdp(link.Ip, pid, o, ct);
-        if (udp is not { } port) return new NorayJoin.Unreachable();
-        local = port;
+        if (udp is not { } local) return new NorayJoin.Unreachable(); // our registered UDP port
         if (!relayOnly)
         {
             var answer = await Ask(link, "connect", code, o, ct);

@@ -48,7 +48,7 @@ public partial class End : Godot.Control
     /// <summary>A hero's line; <paramref name="name"/> takes the character's own name over the
     /// definition's, which is all this fallback knows.</summary>
     public static string Line(HeroResult h, bool own, string? name = null) =>
-        $"{name ?? Defs.All[(int)h.DefIndex].Id}{(own ? " (you)" : "")}: {Words(h.Outcome)}, {h.Xp} XP";
+        $"{name ?? Defs.All[h.DefIndex].Id}{(own ? " (you)" : "")}: {Words(h.Outcome)}, {h.Xp} XP";
 
     /// <summary>
     /// Like Title, an outcome not listed throws rather than falling back to a word.
