@@ -20,7 +20,7 @@ public partial class Feedback : Node3D {
 
     /// What a sim event looks like, as Godot feedback: damage rises where it
     /// lands, a heal rises too, a noise event draws its marker. Local UI only
-    /// (theme item 5) — the authoritative sim never sees any of it.
+    /// — the authoritative sim never sees any of it.
     public void OnEvent(Event e, Node3D user) {
         // Arm order matters: an AbilityUsed with a null user skips the inner switch and falls to
         // the empty arm below. Neither switch has a catch-all arm.
@@ -28,9 +28,9 @@ public partial class Feedback : Node3D {
             Damaged t => () => FloatNumber($"-{t.Amount}", ToGodot(t.At), new Color(1, 0.9f, 0.3f)),
             Healed h => () => FloatNumber($"+{h.Amount}", ToGodot(h.At), new Color(1, 1, 1)),
             AbilityUsed u when user != null => u.Ability switch {
-                // the cast down at the feet (theme item 5c).
+                // the cast down at the feet.
                 HolyBurst hb => () => Flash(new CylinderMesh { TopRadius = hb.Range, BottomRadius = hb.Range, Height = FlashLift }, user.GlobalPosition),
-                // the player's cone along the swing (theme item 5a).
+                // the player's cone along the swing.
                 Blow b => () => Flash(Wedge(new Godot.Vector3(u.Aim.X - user.GlobalPosition.X, 0, u.Aim.Z - user.GlobalPosition.Z),
                     -user.GlobalBasis.Z, b.Range, b.ArcDeg), user.GlobalPosition),
                 // the arrow shows itself in flight.
@@ -39,7 +39,7 @@ public partial class Feedback : Node3D {
             // the unit's arrival/departure shows it; an ability without a
             // user shows nothing.
             Spawned or Despawned or Died or AbilityUsed => () => { },
-            // the sight reveal is visibility (theme item 5b), so it lives
+            // the sight reveal is visibility, so it lives
             // in the room's Reveal control.
             Reveal => () => { },
             NoiseMark n => () => ShowNoise(ToGodot(n.At)),
@@ -73,7 +73,7 @@ public partial class Feedback : Node3D {
         tw.Chain().TweenCallback(Callable.From(label.QueueFree));
     }
 
-    /// A daggerfall-style tag above a creature (theme item 4): the name and
+    /// A daggerfall-style tag above a creature: the name and
     /// HP, with `?` while it searches blind.
     public static void Tag(Node3D creature, CreatureDef def, int hp, bool investigating = false, string? name = null) {
         // Reuses the existing "Tag" child, so calling this again updates one label rather than
@@ -98,7 +98,7 @@ public partial class Feedback : Node3D {
     public static string TagText(CreatureDef def, int hp, bool investigating, string? name = null)
         => $"{(investigating ? "? " : "")}{name ?? def.Id} {hp}/{def.Hp}";
 
-    /// The aim check's shape (plan §acceptance-3): a dumb white fan from the
+    /// The aim check's shape: a dumb white fan from the
     /// player toward the mouse aim point, a thin sheet on the floor. The arc
     /// and range are the ability's own, so what the player sees is the cut.
     internal static ArrayMesh Wedge(Godot.Vector3 toAim, Godot.Vector3 facing, float range, float arcDeg) {
