@@ -22,7 +22,7 @@ public partial class CameraRig : Node3D
     private readonly CameraAttributesPractical _attributes = new()
     {
         DofBlurFarEnabled = false, // switched on in _Process when there is a sight range
-        DofBlurAmount = BlurAmount,      // gentle, but the far forest all goes soft
+        DofBlurAmount = BlurAmount, // gentle, but the far forest all goes soft
         DofBlurFarTransition = BlurTransition,
     };
 
